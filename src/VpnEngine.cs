@@ -196,15 +196,21 @@ internal static class ConsoleSignal
     private static extern bool GenerateConsoleCtrlEvent(uint ctrlEvent, uint processGroupId);
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool SetConsoleCtrlHandler(nint handlerRoutine, bool add);
+    private static extern bool SetConsoleCtrlHandler(HandlerRoutine handlerRoutine, bool add);
+
+    private delegate bool HandlerRoutine(uint ctrlType);
+
+    // Held in a field so the routine that Windows calls is never collected.
+    private static readonly HandlerRoutine IgnoreBreak = ctrlType => ctrlType == CtrlBreakEvent;
 
     public static bool TrySendBreak(int processId)
     {
         // AttachConsole fails if this process already has a console, or if the target has none.
         if (!AttachConsole((uint)processId)) return false;
         // Process group 0 sends the break to every process on the attached console, including this
-        // one, so this process ignores Ctrl events until the finally block restores the handler.
-        try { SetConsoleCtrlHandler(0, true); return GenerateConsoleCtrlEvent(CtrlBreakEvent, 0); }
-        finally { FreeConsole(); SetConsoleCtrlHandler(0, false); }
+        // one. The break arrives on its own thread after the call returns, so the handler that
+        // ignores it stays registered.
+        try { SetConsoleCtrlHandler(IgnoreBreak, true); return GenerateConsoleCtrlEvent(CtrlBreakEvent, 0); }
+        finally { FreeConsole(); }
     }
 }
